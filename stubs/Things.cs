@@ -19,6 +19,7 @@ public interface IThingHolder {
 public record struct IntVec3(int x, int y, int z) {
     public float DistanceTo(IntVec3 o) => (float)Math.Sqrt((x - o.x) * (x - o.x) + (z - o.z) * (z - o.z));
     public bool AdjacentTo8WayOrInside(IntVec3 o) => Math.Abs(x - o.x) <= 1 && Math.Abs(z - o.z) <= 1;
+    public override string ToString() => "(" + x + ", " + y + ", " + z + ")";
 }
 
 public struct Rot4 { }
