@@ -742,6 +742,12 @@ public class Hediff_IceInjectionHigh : HediffWithComps
         }
     }
 
+    public override void ExposeData()
+    {
+        base.ExposeData();
+        Scribe_Values.Look(ref healed, "healed", false);
+    }
+
     private void HealAllWounds()
     {
         // Only the first hediff of this def on the pawn does the healing, so a second copy does

@@ -217,6 +217,9 @@ public class JobTests {
         Assert.Equal((0f, 0.2f), (flu.Severity, adaptation.Severity));
         Assert.All(pawn.RaceProps.body.AllParts, p => Assert.Equal(p.maxHealth, pawn.health.hediffSet.GetPartHealth(p)));
         Hediff cut = Give("Cut", 5f, torso);
+        var hediffs = pawn.health.hediffSet.hediffs;
+        int ice = hediffs.FindIndex(h => h is Hediff_IceInjectionHigh);
+        (hediffs[ice] = Scribe.LoadFromXml<Hediff>(Scribe.SaveToXml(hediffs[ice]))).pawn = pawn;
         Find.TickManager.DoTicks(1);
         Give("EI_IceInjectionHigh", 1f, torso);
         Find.TickManager.DoTicks(1);
