@@ -62,13 +62,13 @@ public class CompInjectionPack : ThingComp, IThingHolder
     {
         get
         {
-            int num = 0;
+            int total = 0;
             foreach (Thing item in innerContainer)
             {
-                num += item.stackCount;
+                total += item.stackCount;
             }
 
-            return num;
+            return total;
         }
     }
 
@@ -542,7 +542,7 @@ public class CompInjectionPack : ThingComp, IThingHolder
     /// </summary>
     private Command_Action CreateInjectGizmo(ThingDef def, Pawn wearer)
     {
-        int num = innerContainer.TotalStackCountOfDef(def);
+        int held = innerContainer.TotalStackCountOfDef(def);
         Texture2D icon;
         // Stack-count graphics change with quantity, so the single-item graphic is used as the
         // icon.
@@ -557,7 +557,7 @@ public class CompInjectionPack : ThingComp, IThingHolder
 
         return new Command_Action
         {
-            defaultLabel = def.LabelCap + " x" + num,
+            defaultLabel = def.LabelCap + " x" + held,
             defaultDesc = "EI_InjectInjectionDesc".Translate(def.LabelCap),
             icon = icon,
             action = delegate
@@ -627,27 +627,27 @@ public class Dialog_InjectionPackConfig : Window
         Text.Font = GameFont.Medium;
         Widgets.Label(new Rect(inRect.x, inRect.y, inRect.width, 40f), "EI_ConfigWindowTitle".Translate());
         Text.Font = GameFont.Small;
-        float num = inRect.y + 45f;
-        Rect headerRect = new Rect(inRect.x, num, inRect.width, 25f);
+        float curY = inRect.y + 45f;
+        Rect headerRect = new Rect(inRect.x, curY, inRect.width, 25f);
         Widgets.DrawHighlight(headerRect);
         float x = inRect.x + 10f;
-        Widgets.Label(new Rect(x, num, 160f, 25f), "EI_ConfigInjection".Translate());
+        Widgets.Label(new Rect(x, curY, 160f, 25f), "EI_ConfigInjection".Translate());
         x += 160f;
-        Widgets.Label(new Rect(x, num, 50f, 25f), "EI_ConfigHave".Translate());
+        Widgets.Label(new Rect(x, curY, 50f, 25f), "EI_ConfigHave".Translate());
         x += 60f;
-        Widgets.Label(new Rect(x, num, 80f, 25f), "EI_ConfigTarget".Translate());
-        num += 28f;
+        Widgets.Label(new Rect(x, curY, 80f, 25f), "EI_ConfigTarget".Translate());
+        curY += 28f;
         // Each row is 35 pixels high with 10 pixels of padding, so 6 injection types give a scroll
         // area 220 pixels tall.
         float contentHeight = (float)GetAllInjectionDefs().Count * 35f + 10f;
-        Rect scrollRect = new Rect(inRect.x, num, inRect.width - 20f, inRect.height - num - 50f);
+        Rect scrollRect = new Rect(inRect.x, curY, inRect.width - 20f, inRect.height - curY - 50f);
         Rect viewRect = new Rect(0f, 0f, scrollRect.width - 20f, contentHeight);
         Widgets.BeginScrollView(scrollRect, ref scrollPosition, viewRect);
-        float num2 = 0f;
+        float rowY = 0f;
         for (int i = 0; i < GetAllInjectionDefs().Count; i++)
         {
-            DrawRow(new Rect(0f, num2, viewRect.width, 35f), GetAllInjectionDefs()[i], i);
-            num2 += 35f;
+            DrawRow(new Rect(0f, rowY, viewRect.width, 35f), GetAllInjectionDefs()[i], i);
+            rowY += 35f;
         }
 
         Widgets.EndScrollView();
@@ -664,7 +664,7 @@ public class Dialog_InjectionPackConfig : Window
     /// </summary>
     private void DrawRow(Rect rect, ThingDef def, int index)
     {
-        int num = pack.GetDirectlyHeldThings().TotalStackCountOfDef(def);
+        int held = pack.GetDirectlyHeldThings().TotalStackCountOfDef(def);
         float x = rect.x + 10f;
         Rect iconRect = new Rect(x, rect.y + 6f, 22f, 22f);
         if (def.uiIcon != null)
@@ -675,8 +675,8 @@ public class Dialog_InjectionPackConfig : Window
         x += 30f;
         Widgets.Label(new Rect(x, rect.y + 6f, 130f, 29f), def.LabelCap);
         x += 130f;
-        GUI.contentColor = num > 0 ? Color.white : Color.gray;
-        Widgets.Label(new Rect(x, rect.y + 6f, 50f, 29f), num.ToString());
+        GUI.contentColor = held > 0 ? Color.white : Color.gray;
+        Widgets.Label(new Rect(x, rect.y + 6f, 50f, 29f), held.ToString());
         GUI.contentColor = Color.white;
         x += 60f;
         Rect inputRect = new Rect(x, rect.y + 5f, 40f, 25f);
@@ -694,7 +694,7 @@ public class Dialog_InjectionPackConfig : Window
         }
 
         // The unload button appears only when at least one of this injection is held.
-        if (num > 0)
+        if (held > 0)
         {
             Rect unloadRect = new Rect(rect.xMax - 105f, rect.y + 4f, 95f, 27f);
             if (Widgets.ButtonText(unloadRect, "EI_UnloadPack".Translate()))
