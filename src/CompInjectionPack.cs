@@ -631,23 +631,23 @@ public class Dialog_InjectionPackConfig : Window
         Rect headerRect = new Rect(inRect.x, curY, inRect.width, 25f);
         Widgets.DrawHighlight(headerRect);
         float x = inRect.x + 10f;
-        Widgets.Label(new Rect(x, curY, 160f, 25f), "EI_ConfigInjection".Translate());
-        x += 160f;
-        Widgets.Label(new Rect(x, curY, 50f, 25f), "EI_ConfigHave".Translate());
+        Widgets.Label(new Rect(x, curY, NameWidth, 25f), "EI_ConfigInjection".Translate());
+        x += NameWidth;
+        Widgets.Label(new Rect(x, curY, HaveWidth, 25f), "EI_ConfigHave".Translate());
         x += 60f;
         Widgets.Label(new Rect(x, curY, 80f, 25f), "EI_ConfigTarget".Translate());
         curY += 28f;
         // Each row is 35 pixels high with 10 pixels of padding, so 6 injection types give a scroll
         // area 220 pixels tall.
-        float contentHeight = (float)GetAllInjectionDefs().Count * 35f + 10f;
+        float contentHeight = GetAllInjectionDefs().Count * RowHeight + 10f;
         Rect scrollRect = new Rect(inRect.x, curY, inRect.width - 20f, inRect.height - curY - 50f);
         Rect viewRect = new Rect(0f, 0f, scrollRect.width - 20f, contentHeight);
         Widgets.BeginScrollView(scrollRect, ref scrollPosition, viewRect);
         float rowY = 0f;
         for (int i = 0; i < GetAllInjectionDefs().Count; i++)
         {
-            DrawRow(new Rect(0f, rowY, viewRect.width, 35f), GetAllInjectionDefs()[i], i);
-            rowY += 35f;
+            DrawRow(new Rect(0f, rowY, viewRect.width, RowHeight), GetAllInjectionDefs()[i], i);
+            rowY += RowHeight;
         }
 
         Widgets.EndScrollView();
@@ -672,14 +672,14 @@ public class Dialog_InjectionPackConfig : Window
             Widgets.DrawTextureFitted(iconRect, def.uiIcon, 1f);
         }
 
-        x += 30f;
+        x += NameCol;
         Widgets.Label(new Rect(x, rect.y + 6f, 130f, 29f), def.LabelCap);
         x += 130f;
         GUI.contentColor = held > 0 ? Color.white : Color.gray;
-        Widgets.Label(new Rect(x, rect.y + 6f, 50f, 29f), held.ToString());
+        Widgets.Label(new Rect(x, rect.y + 6f, HaveWidth, 29f), held.ToString());
         GUI.contentColor = Color.white;
         x += 60f;
-        Rect inputRect = new Rect(x, rect.y + 5f, 40f, 25f);
+        Rect inputRect = new Rect(x, rect.y + 5f, TargetInputWidth, 25f);
         targetBuffers[index] = Widgets.TextField(inputRect, targetBuffers[index]);
         string text = targetBuffers[index].Trim();
         // A number is clamped to 0 to 10 before being stored, and 0 removes the target; typing 15
