@@ -225,7 +225,7 @@ public class CompInjectionPack : ThingComp, IThingHolder
             yield break;
         }
 
-        Command_Action configureGizmo = new Command_Action
+        yield return new Command_Action
         {
             defaultLabel = "EI_ConfigPack".Translate(),
             defaultDesc = "EI_ConfigPackDesc".Translate(),
@@ -235,7 +235,6 @@ public class CompInjectionPack : ThingComp, IThingHolder
                 Find.WindowStack.Add(new Dialog_InjectionPackConfig(this));
             }
         };
-        yield return configureGizmo;
 
         // The pack can hold several stacks of one def, so the list ensures each def gets one
         // button, whose label shows the summed count.
