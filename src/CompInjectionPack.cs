@@ -919,7 +919,7 @@ public class WorkGiver_RefillInjectionPack : WorkGiver_Scanner
 
             // Searches only this def's things on the map and returns the nearest one within 9999
             // cells that passes the forbid and reservation checks.
-            Thing closestThing = GenClosest.ClosestThing_Global_Reachable(pawn.Position, pawn.Map, pawn.Map.listerThings.ThingsOfDef(entry.def), PathEndMode.ClosestTouch, TraverseParms.For(pawn, Danger.Deadly), 9999f, (Thing candidate) => !ForbidUtility.IsForbidden(candidate, pawn) && pawn.CanReserve(candidate, 1, -1, null, ignoreOtherReservations: false));
+            Thing closestThing = GenClosest.ClosestThing_Global_Reachable(pawn.Position, pawn.Map, pawn.Map.listerThings.ThingsOfDef(entry.def), PathEndMode.ClosestTouch, TraverseParms.For(pawn, Danger.Deadly), 9999f, (Thing candidate) => !candidate.IsForbidden(pawn) && pawn.CanReserve(candidate, 1, -1, null, ignoreOtherReservations: false));
             if (closestThing != null)
             {
                 return true;
@@ -959,7 +959,7 @@ public class WorkGiver_RefillInjectionPack : WorkGiver_Scanner
                 continue;
             }
 
-            Thing closestThing = GenClosest.ClosestThing_Global_Reachable(pawn.Position, pawn.Map, pawn.Map.listerThings.ThingsOfDef(entry.def), PathEndMode.ClosestTouch, TraverseParms.For(pawn, Danger.Deadly), 9999f, (Thing candidate) => !ForbidUtility.IsForbidden(candidate, pawn) && pawn.CanReserve(candidate, 1, -1, null, ignoreOtherReservations: false));
+            Thing closestThing = GenClosest.ClosestThing_Global_Reachable(pawn.Position, pawn.Map, pawn.Map.listerThings.ThingsOfDef(entry.def), PathEndMode.ClosestTouch, TraverseParms.For(pawn, Danger.Deadly), 9999f, (Thing candidate) => !candidate.IsForbidden(pawn) && pawn.CanReserve(candidate, 1, -1, null, ignoreOtherReservations: false));
             if (closestThing != null)
             {
                 Job job = JobMaker.MakeJob(EI_DefOf.EI_RefillInjectionPack);
